@@ -83,12 +83,14 @@ public partial class PurchaseOrderPrintPage : ContentPage
         {
             // Printing goes through the native WebView's print adapter, so it prints the page as
             // currently rendered. Under any other handler nothing happens.
+#if ANDROID
             if (ReportWebView.Handler?.PlatformView is Android.Webkit.WebView nativeWeb)
             {
                 var manager = (Android.Print.PrintManager?)Microsoft.Maui.ApplicationModel.Platform.CurrentActivity?.GetSystemService("print");
                 var adapter = nativeWeb.CreatePrintDocumentAdapter("PurchaseOrder_" + po);
                 manager?.Print("PurchaseOrder_" + po, adapter, new Android.Print.PrintAttributes.Builder().Build());
             }
+#endif
         }
         catch (Exception ex)
         {

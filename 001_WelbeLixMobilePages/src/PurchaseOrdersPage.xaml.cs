@@ -73,7 +73,7 @@ public partial class PurchaseOrdersPage : ContentPage
         List.SelectedItem = null;
         // The number is escaped because it travels as a query value; characters like '&' or '?'
         // would otherwise split it.
-        await Shell.Current.GoToAsync($"{nameof(PurchaseOrderDetailsPage)}?po={Uri.EscapeDataString(row.PurchaseOrderNumber)}");
+        await Shell.Current.GoToAsync($"{nameof(PurchaseOrderManagePage)}?po={Uri.EscapeDataString(row.PurchaseOrderNumber)}");
     }
 
     private async void NewPurchaseOrder(object sender, EventArgs e)

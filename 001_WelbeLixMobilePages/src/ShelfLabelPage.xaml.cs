@@ -1,9 +1,13 @@
+#if ANDROID
 using Android.Views;
+#endif
 using WelbeLix.Mobile.Services;
 using WelbeLix.Shared.Contracts;
 using System.Collections.ObjectModel;
 using System.Globalization;
+#if ANDROID
 using AWidgetEditText = Android.Widget.EditText;
+#endif
 
 namespace WelbeLix.Mobile.Pages;
 
@@ -70,12 +74,14 @@ public partial class ShelfLabelPage
     // =====================================================================
     private void ConfigureScannerEntry()
     {
+#if ANDROID
         // Keep the soft keyboard hidden so scanner input goes to the field.
         if (BarcodeEntry.Handler?.PlatformView is AWidgetEditText eText)
         {
             eText.ShowSoftInputOnFocus = false;
             eText.SetSelectAllOnFocus(false);
         }
+#endif
     }
 
     private void FocusScannerEntry(int delayMs = 80)

@@ -13,7 +13,7 @@ public sealed record ShelfLabelBatchDto(
 /// <summary>
 /// Represents a shelf label item with component fields.
 /// </summary>
-public sealed record ShelfLabelItemDto(
+public sealed record ShelfLabelComponentItemDto(
     string BatchNum,
     string ApprovalStatus,
     string ComponentName,

@@ -1,4 +1,3 @@
-using WelbeLix.Shared.Models;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;

@@ -1,0 +1,6 @@
+namespace WelbeLix.Mobile.Pages;
+
+public partial class CreatePurchaseOrderPage : ContentPage
+{
+    public CreatePurchaseOrderPage() => InitializeComponent();
+}

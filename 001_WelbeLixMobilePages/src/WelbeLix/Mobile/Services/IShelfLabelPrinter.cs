@@ -1,0 +1,8 @@
+using WelbeLix.Shared.Contracts;
+
+namespace WelbeLix.Mobile.Services;
+
+public interface IShelfLabelPrinter
+{
+    Task PrintAsync(IReadOnlyList<ShelfLabelItemDto> labels, string name);
+}
