@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using WelbeLix.ApiStandIn;
+using WelbeLix.DeviceHost;
 using WelbeLix.Mobile.Pages;
 using WelbeLix.Mobile.Services;
 
@@ -38,6 +39,19 @@ public sealed class StandIn : IAsyncDisposable
         await session.SaveTokenAsync(result.Token);
         session.Company = "WLX";
         return (api, session);
+    }
+
+    /// <summary>
+    /// The app on the stand-in device, signed in on its login page with the first company picked.
+    /// </summary>
+    public static Phone SignedInPhone(string user = "admin", string password = "admin123")
+    {
+        var phone = new Phone();
+        phone.Run("type UserEntry " + user);
+        phone.Run("type PasswordEntry " + password);
+        phone.Run("tap LOGIN");
+        phone.Run("select 1");
+        return phone;
     }
 
     public async ValueTask DisposeAsync() => await app.DisposeAsync();
