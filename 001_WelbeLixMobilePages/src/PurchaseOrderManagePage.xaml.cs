@@ -34,6 +34,8 @@ public partial class PurchaseOrderManagePage : ContentPage, IQueryAttributable
         try{var result=await api.UpdatePurchaseOrderAsync(new PurchaseOrderUpdateRequest(session.Company,po,NameEntry.Text?.Trim()??string.Empty,CurrencyEntry.Text?.Trim()??string.Empty,SiteEntry.Text?.Trim()??string.Empty,WarehouseEntry.Text?.Trim()??string.Empty,DeliveryDate.Date)); await DisplayAlert("Purchase Order",result.Message,"OK");await LoadAsync();}catch(Exception ex){await DisplayAlert("Update failed",ex.Message,"OK");}finally{Busy.IsVisible=Busy.IsRunning=false;}
     }
     private async void AddLine(object sender, EventArgs e) => await Shell.Current.GoToAsync($"PurchaseOrderLineEditPage?po={Uri.EscapeDataString(po)}");
+    private async void Print(object sender, EventArgs e) => await Shell.Current.GoToAsync($"PurchaseOrderPrintPage?po={Uri.EscapeDataString(po)}");
+    private async void Receive(object sender, EventArgs e) => await Shell.Current.GoToAsync($"ReceivingPage?po={Uri.EscapeDataString(po)}");
     private async void LineSelected(object sender, SelectionChangedEventArgs e)
     {
         // Clearing the selection lets the same line be tapped again; that clearing raises another
