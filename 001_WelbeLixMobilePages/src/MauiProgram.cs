@@ -10,6 +10,7 @@ public static class MauiProgram
         builder.UseMauiApp<App>();
         builder.Services.AddSingleton<AppSession>();
         builder.Services.AddSingleton<ApiClient>();
+        builder.Services.AddSingleton<IShelfLabelPrinter, ShelfLabelPrinter>();
         // Pages whose constructors take services; Shell creates them through the service provider.
         builder.Services.AddTransient<GenericEntityPage>();
         builder.Services.AddTransient<ShelfLabelPage>();

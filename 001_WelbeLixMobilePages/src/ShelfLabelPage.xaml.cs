@@ -490,8 +490,9 @@ public partial class ShelfLabelPage
         // Editing can switch BatchEntry to the item's batch; the save then goes to that batch.
         _editingId = item.Id;
         BatchEntry.Text = item.BatchNo;
-        // Setting the barcode text fires BarcodeTextChanged and may schedule an auto lookup, which
-        // would overwrite the loaded fields with ERP data.
+        // Setting the barcode text fires BarcodeTextChanged; marking it as already looked up keeps
+        // the auto lookup from overwriting the loaded fields with ERP data.
+        _lastAutoLookup = item.Barcode;
         BarcodeEntry.Text = item.Barcode;
         ItemEntry.Text = item.ItemId;
         DescArEntry.Text = item.DescriptionArabic;

@@ -92,6 +92,7 @@ public class StartJobsTests
                  {
                      ("PURCHASE ORDERS", nameof(PurchaseOrdersPage), "3 orders"),
                      ("PURCHASE RECEIVING", nameof(ReceivingPage), "Purchase Receiving"),
+                     ("SHELF LABEL", nameof(ShelfLabelPage), "SHELF LABEL / SCANNER"),
                      ("TRANSFER ORDERS", nameof(GenericEntityPage), "Transfer Orders\nTransferOrderHeaders"),
                      ("SALES ORDERS", nameof(GenericEntityPage), "Sales Orders\nSalesOrderHeadersV2"),
                      ("STOCK TAKE / STOCK COUNT", nameof(GenericEntityPage), "Inventory Counting Journals\nInventoryCountingJournalHeaders"),
