@@ -1,7 +1,6 @@
 // Stand-in for the device: starts the real app and does for it what the phone and MAUI's platform
 // layer would do (handlers, the UI thread, alerts, touches and typing), showing each screen as text.
 using System.Globalization;
-using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls.Internals;
 using Microsoft.Maui.Dispatching;
