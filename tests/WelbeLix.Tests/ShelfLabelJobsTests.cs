@@ -47,9 +47,8 @@ public class ShelfLabelJobsTests
         Assert.Contains("[ItemEntry: A1001]", typed);
         Assert.Contains("[DescEnEntry: Rice 1kg]", typed);
         Assert.Contains("[PriceEntry: 42.50]", typed);
-        var bars = typed.Split('\n').Single(l => l.Contains('█')).TrimEnd();
-        Assert.StartsWith("██ █  █    ", bars);
-        Assert.EndsWith("██   ███ █ ██", bars);
+        // Code 128 of 6221000000017 (start B, data, check symbol 35, stop), as a decoder reads it.
+        Assert.Equal("██ █  █    ██  ███ █  ██  ███  █ ██  ███  █ █  ███  ██ █  ███ ██  █  ███ ██  █  ███ ██  █  ███ ██  █  ███ ██  █  ███ ██  █  ███ ██  █  ███  ██ ███ ██ ███ █   █   ██ ██   ███ █ ██", typed.Split('\n').Single(l => l.Contains('█')).TrimEnd());
 
         phone.Run("tap CLEAR BATCH");
         phone.Run("type BarcodeEntry 6221000000024");
