@@ -15,57 +15,57 @@ public sealed class ScreenWriter(Page page, IReadOnlyList<AlertArguments> alerts
     public string Write()
     {
         text.AppendLine($"== {page.GetType().Name}: {page.Title}");
-        foreach (var child in Children(page)) Write(child, "");
+        foreach (var child in Children(page)) Write(child);
         foreach (var alert in alerts)
             text.AppendLine($"!! ALERT {alert.Title}: {alert.Message} " + string.Join(" ", new[] { alert.Accept, alert.Cancel }.Where(b => b is not null).Select(b => $"<{b}>")));
         return text.ToString();
     }
 
-    private void Write(Element element, string indent)
+    private void Write(Element element)
     {
         if (element is VisualElement { IsVisible: false }) return;
         switch (element)
         {
             case Label label:
                 var value = label.FormattedText is { } formatted ? string.Concat(formatted.Spans.Select(s => s.Text)) : label.Text;
-                if (!string.IsNullOrWhiteSpace(value)) text.AppendLine(indent + value.Replace("\n", " / "));
+                if (!string.IsNullOrWhiteSpace(value)) text.AppendLine(value.Replace("\n", " / "));
                 return;
             case Entry entry:
-                text.AppendLine($"{indent}[{NameOf(entry) ?? entry.Placeholder}: {(entry.IsPassword && !string.IsNullOrEmpty(entry.Text) ? "***" : entry.Text)}]");
+                text.AppendLine($"[{NameOf(entry) ?? entry.Placeholder}: {(entry.IsPassword && !string.IsNullOrEmpty(entry.Text) ? "***" : entry.Text)}]");
                 return;
             case Button button:
-                text.AppendLine($"{indent}<{button.Text}>{(button.IsEnabled ? "" : " (disabled)")}");
+                text.AppendLine($"<{button.Text}>{(button.IsEnabled ? "" : " (disabled)")}");
                 return;
             case Picker picker:
-                text.AppendLine($"{indent}[{NameOf(picker) ?? picker.Title}: " + string.Join(" | ", picker.Items.Select((x, i) => $"{i + 1}. {x}{(i == picker.SelectedIndex ? " *" : "")}")) + "]");
+                text.AppendLine($"[{NameOf(picker) ?? picker.Title}: " + string.Join(" | ", picker.Items.Select((x, i) => $"{i + 1}. {x}{(i == picker.SelectedIndex ? " *" : "")}")) + "]");
                 return;
             case DatePicker date:
-                text.AppendLine($"{indent}[{NameOf(date)}: {date.Date:yyyy-MM-dd}]");
+                text.AppendLine($"[{NameOf(date)}: {date.Date:yyyy-MM-dd}]");
                 return;
             case ActivityIndicator busy:
-                if (busy.IsRunning) text.AppendLine(indent + "(busy...)");
+                if (busy.IsRunning) text.AppendLine("(busy...)");
                 return;
             case CollectionView list:
                 var views = ItemViews(list);
                 for (var i = 0; i < views.Count; i++)
                 {
                     var lines = new ScreenWriter(page, []).Lines(views[i]);
-                    text.AppendLine($"{indent}{i + 1}. " + string.Join(" | ", lines));
+                    text.AppendLine($"{i + 1}. " + string.Join(" | ", lines));
                 }
                 return;
             case WebView web:
-                if (web.Source is HtmlWebViewSource html) text.Append(PlainText(html.Html, indent));
+                if (web.Source is HtmlWebViewSource html) text.Append(PlainText(html.Html));
                 return;
             case GraphicsView graphics:
-                text.AppendLine(indent + Bars(graphics));
+                text.AppendLine(Bars(graphics));
                 return;
         }
-        foreach (var child in Children(element)) Write(child, indent);
+        foreach (var child in Children(element)) Write(child);
     }
 
     private List<string> Lines(View view)
     {
-        Write(view, "");
+        Write(view);
         return text.ToString().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries).ToList();
     }
 
@@ -104,13 +104,13 @@ public sealed class ScreenWriter(Page page, IReadOnlyList<AlertArguments> alerts
             .FirstOrDefault(f => ReferenceEquals(f.GetValue(owner), element))?.Name;
     }
 
-    private static string PlainText(string html, string indent)
+    private static string PlainText(string html)
     {
         var body = Regex.Replace(html, "<(style|head)[^>]*>.*?</\\1>", "", RegexOptions.Singleline | RegexOptions.IgnoreCase);
         body = Regex.Replace(body, "</t[dh]>", " | ", RegexOptions.IgnoreCase);
         body = Regex.Replace(body, "<(br|/tr|/h[1-6]|/p|/div)[^>]*>", "\n", RegexOptions.IgnoreCase);
         body = WebUtility.HtmlDecode(Regex.Replace(body, "<[^>]+>", ""));
-        return string.Concat(body.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).Select(l => indent + l + Environment.NewLine));
+        return string.Concat(body.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).Select(l => l + Environment.NewLine));
     }
 
     /// <summary>The drawable drawn onto a canvas that records its filled rectangles, as one line.</summary>
