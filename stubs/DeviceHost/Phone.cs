@@ -1,6 +1,9 @@
 // Stand-in for the device: starts the real app and does for it what the phone and MAUI's platform
-// layer would do (handlers, the UI thread, alerts, touches and typing), showing each screen as text.
+// layer would do (handlers, the UI thread, alerts, the app's folders and share sheet, touches and
+// typing), showing each screen as text.
+using System.Collections.Concurrent;
 using System.Globalization;
+using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls.Internals;
 using Microsoft.Maui.Dispatching;
@@ -13,12 +16,17 @@ public sealed class Phone : IDisposable
     private static readonly TimeSpan SettleLimit = TimeSpan.FromSeconds(30);
     private readonly Loop loop = new();
     private readonly List<AlertArguments> alerts = [];
+    private readonly PhoneFolders folders = new();
+    private readonly ConcurrentQueue<string> shared = new();
     private Shell shell = null!;
     private Context context = null!;
 
     public Phone()
     {
         DispatcherProvider.SetCurrent(new LoopDispatcher(loop));
+        // MAUI Essentials takes the platform's folders and share sheet only through internal setters.
+        typeof(FileSystem).GetMethod("SetCurrent", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, [folders]);
+        typeof(Share).GetMethod("SetDefault", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, [new ShareSheet(shared.Enqueue)]);
         loop.Invoke(() =>
         {
             var mauiApp = MauiProgram.CreateMauiApp();
@@ -59,6 +67,7 @@ public sealed class Phone : IDisposable
     public string Screen() => loop.Invoke(() =>
     {
         var text = new ScreenWriter(shell.CurrentPage, alerts).Write();
+        while (shared.TryDequeue(out var share)) text += share + Environment.NewLine;
         while (loop.Crashes.TryDequeue(out var crash)) text += "CRASH " + crash + Environment.NewLine;
         return text;
     });
@@ -174,7 +183,11 @@ public sealed class Phone : IDisposable
         return found is null ? $"no {typeof(T).Name.ToLowerInvariant()} {target}" : null;
     }
 
-    public void Dispose() => loop.Dispose();
+    public void Dispose()
+    {
+        loop.Dispose();
+        folders.Dispose();
+    }
 
     /// <summary>The platform side of an element: no native view, only the app's services.</summary>
     private sealed class Handler(IMauiContext context) : IViewHandler

@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using WelbeLix.DeviceHost;
 
 namespace WelbeLix.Tests;
@@ -106,6 +107,12 @@ public class OrderJobsTests
         var html = ((HtmlWebViewSource)phone.CurrentPage.FindByName<WebView>("ReportWebView").Source).Html;
         Assert.Contains("Delta Oils &amp; Fats", html);
         Assert.Contains("Black Tea &lt;100 bags&gt;", html);
+
+        var shared = phone.Run("tap SHARE");
+        Assert.DoesNotContain("CRASH", shared);
+        var file = Regex.Match(shared, "SHARE Purchase Order PO-000102: (.+)").Groups[1].Value.TrimEnd();
+        Assert.Equal("PurchaseOrder_PO-000102.html", Path.GetFileName(file));
+        Assert.Equal(html, File.ReadAllText(file));
     }
 
     [Fact]
