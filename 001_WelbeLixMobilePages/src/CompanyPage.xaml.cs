@@ -39,7 +39,7 @@ public partial class CompanyPage : ContentPage
         // leaves two loads writing to the same controls.
         loadCts?.Cancel();
         // The token ends either after 35 seconds or when the page disappears.
-        loadCts = new CancellationTokenSource(TimeSpan.FromSeconds(35));
+        var cts = loadCts = new CancellationTokenSource(TimeSpan.FromSeconds(35));
 
         SetLoadingState();
 
@@ -59,7 +59,8 @@ public partial class CompanyPage : ContentPage
         }
         catch (OperationCanceledException)
         {
-            SetErrorState("D365 timeout", "Loading legal entities took too long. Verify the D365 API configuration and try again.");
+            // A load that a newer one replaced leaves the screen to the newer load.
+            if (cts == loadCts) SetErrorState("D365 timeout", "Loading legal entities took too long. Verify the D365 API configuration and try again.");
         }
         catch (Exception ex)
         {

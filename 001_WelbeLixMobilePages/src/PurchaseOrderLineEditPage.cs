@@ -26,8 +26,8 @@ public partial class PurchaseOrderLineEditPage : ContentPage, IQueryAttributable
     {
         base.OnAppearing();
         PoLabel.Text = po;
-        // The delivery date is reset to today on every appearance and is not loaded from the
-        // existing line, so saving an edit sends today unless the user picks another date.
+        // The delivery date starts at today; an existing line's own date replaces it when the line
+        // loads, so saving an edit keeps that date unless the user picks another.
         DeliveryDate.Date = DateTime.Today;
         // Appearing again (for example after returning from another page) reloads the line and
         // overwrites any unsaved edits.
@@ -52,6 +52,7 @@ public partial class PurchaseOrderLineEditPage : ContentPage, IQueryAttributable
             PriceEntry.Text = source.PurchasePrice.ToString(CultureInfo.InvariantCulture);
             SiteEntry.Text = source.SiteId;
             WarehouseEntry.Text = source.WarehouseId;
+            DeliveryDate.Date = source.RequestedDeliveryDate ?? DateTime.Today;
             ReceivedLabel.Text = $"Already received: {source.ReceivedQuantity:N2} | Remaining: {source.RemainingQuantity:N2}";
             ReceivedLabel.IsVisible = true;
             SaveButton.Text = "SAVE LINE CHANGES";
@@ -87,14 +88,14 @@ public partial class PurchaseOrderLineEditPage : ContentPage, IQueryAttributable
     private bool TryValues(out decimal qty, out decimal price)
     {
         var styles = NumberStyles.Any;
-        // NumberStyles.Any with the invariant culture accepts "." as the decimal point, so "2,5"
-        // reads as 25 rather than 2.5.
-        if (!decimal.TryParse(QuantityEntry.Text, styles, CultureInfo.InvariantCulture, out qty) || qty <= 0)
+        // The invariant parse takes "." as the decimal point and no thousands separator, so a
+        // comma falls through to the device culture: "2,5" reads as 2.5 on a comma-decimal locale.
+        if (!(decimal.TryParse(QuantityEntry.Text, styles & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out qty) || decimal.TryParse(QuantityEntry.Text, styles, CultureInfo.CurrentCulture, out qty)) || qty <= 0)
         {
             ErrorLabel.Text = "Enter a valid quantity greater than zero."; ErrorLabel.IsVisible = true; price = default; return false;
         }
         // An unparsable or empty price is not an error; it is sent as zero.
-        if (!decimal.TryParse(PriceEntry.Text, styles, CultureInfo.InvariantCulture, out price)) price = default;
+        if (!(decimal.TryParse(PriceEntry.Text, styles & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out price) || decimal.TryParse(PriceEntry.Text, styles, CultureInfo.CurrentCulture, out price))) price = default;
         // Item number is required only when adding; on edit the item is read-only and is never
         // sent in the update request.
         if (!lineNo.HasValue && string.IsNullOrWhiteSpace(ItemEntry.Text))

@@ -230,10 +230,12 @@ public partial class ShelfLabelPage
 
         try
         {
-            // RunBusy catches exceptions and shows the message, so a failed lookup leaves the
-            // earlier editor contents in place.
+            // RunBusy catches exceptions and shows the message. The earlier item is cleared first,
+            // so a failed lookup leaves no other item's data under the new barcode.
             await RunBusy(async () =>
             {
+                ItemEntry.Text = DescArEntry.Text = DescEnEntry.Text = PriceEntry.Text = "";
+
                 var result = await _api.GetAsync<ShelfLabelLookupDto>(
                     "api/shelf-label/lookup" +
                     "?company=" + Uri.EscapeDataString(_session.Company) +
@@ -346,11 +348,11 @@ public partial class ShelfLabelPage
         }
 
         // Invariant culture is tried first, then the device culture, so both "12.50" and a locale
-        // form like "12,50" are accepted. With NumberStyles.Any, "1,250" under invariant culture
-        // reads as 1250.
+        // form like "12,50" are accepted. The invariant parse takes no thousands separator, so a
+        // comma is left to the device culture: "1,250" reads as 1250 only where "," groups.
         if (!decimal.TryParse(
                 PriceEntry.Text,
-                NumberStyles.Any,
+                NumberStyles.Any & ~NumberStyles.AllowThousands,
                 CultureInfo.InvariantCulture,
                 out var price) &&
             !decimal.TryParse(
@@ -668,13 +670,15 @@ public partial class ShelfLabelPage
         PreviewAr.Text = DescArEntry.Text ?? "";
         PreviewEn.Text = DescEnEntry.Text ?? "";
 
-        // Invariant parse only, so a comma-decimal price that BuildRequest accepts may show no
-        // preview price.
+        // Parsed as BuildRequest parses it, so the preview shows the price that is saved.
         PreviewPrice.Text = decimal.TryParse(
             PriceEntry.Text,
-            NumberStyles.Any,
+            NumberStyles.Any & ~NumberStyles.AllowThousands,
             CultureInfo.InvariantCulture,
-            out var price)
+            out var price) ||
+            decimal.TryParse(
+                PriceEntry.Text,
+                out price)
                 ? $"{price:N2} {CurrencyEntry.Text}"
                 : "";
 

@@ -28,7 +28,8 @@ public sealed record PurchaseOrderLineDto(
     string Unit,
     decimal PurchasePrice,
     string SiteId,
-    string WarehouseId);
+    string WarehouseId,
+    DateTime? RequestedDeliveryDate);
 
 public sealed record PurchaseOrderDetailsDto(
     PurchaseOrderDto Header,

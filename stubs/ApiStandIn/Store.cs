@@ -116,7 +116,7 @@ public sealed class Store
     public PurchaseOrderDetailsDto Details(Order o) => new(ToDto(o), o.Lines.Select(l => new PurchaseOrderLineDto(
         l.LineNumber, l.ItemNumber, Items.FirstOrDefault(i => Same(i.ItemNumber, l.ItemNumber))?.DescriptionEnglish ?? "",
         l.OrderedQuantity, l.ReceivedQuantity, l.OrderedQuantity - l.ReceivedQuantity,
-        l.Unit ?? ItemByNumber(l.ItemNumber).Unit, l.PurchasePrice, l.SiteId ?? o.SiteId, l.WarehouseId ?? o.WarehouseId)).ToList());
+        l.Unit ?? ItemByNumber(l.ItemNumber).Unit, l.PurchasePrice, l.SiteId ?? o.SiteId, l.WarehouseId ?? o.WarehouseId, l.RequestedDeliveryDate)).ToList());
 
     public DashboardDto Dashboard(string company)
     {

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.RegularExpressions;
 using WelbeLix.DeviceHost;
 
@@ -68,6 +69,7 @@ public class OrderJobsTests
         phone.Run("type QuantityEntry 0");
         Assert.Contains("Enter a valid quantity greater than zero.", phone.Run("tap ADD LINE"));
         phone.Run("type QuantityEntry 7");
+        phone.Run("date DeliveryDate 2026-12-20");
         phone.Run("tap ADD LINE");
         Assert.Contains("Line 4 added to PO-000101.", phone.Run("answer SAVE"));
         Assert.Contains("4. A1005 | 4 | Pasta 400g | 7 | 0", phone.Run("answer OK"));
@@ -76,12 +78,13 @@ public class OrderJobsTests
         Assert.Contains("Edit Line 4", edit);
         Assert.Contains("[QuantityEntry: 7]", edit);
         Assert.Contains("[PriceEntry: 18.75]", edit);
+        Assert.Contains("[DeliveryDate: 2026-12-20]", edit);
         phone.Run("type QuantityEntry 9");
         phone.Run("tap SAVE LINE CHANGES");
         phone.Run("answer SAVE");
         Assert.Contains("4. A1005 | 4 | Pasta 400g | 9 | 0", phone.Run("answer OK"));
 
-        phone.Run("select 4");
+        Assert.Contains("[DeliveryDate: 2026-12-20]", phone.Run("select 4"));
         phone.Run("tap DELETE LINE");
         phone.Run("answer DELETE");
         Assert.DoesNotContain("4. A1005", phone.Run("answer OK"));
@@ -91,6 +94,30 @@ public class OrderJobsTests
         phone.Run("tap Search");
         phone.Run("select 1");
         Assert.DoesNotContain("<DELETE LINE>", phone.Run("select 1"));
+    }
+
+    [Fact]
+    public async Task LineEditReadsCommaDecimalsOnACommaLocale()
+    {
+        await using var standIn = await StandIn.StartAsync();
+        CultureInfo.DefaultThreadCurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+        try
+        {
+            using var phone = OrderPhone("PO-000101");
+            phone.Run("select 1");
+            phone.Run("type QuantityEntry 2,5");
+            phone.Run("type PriceEntry 18,75");
+            phone.Run("tap SAVE LINE CHANGES");
+            phone.Run("answer SAVE");
+            phone.Run("answer OK");
+            var edit = phone.Run("select 1");
+            Assert.Contains("[QuantityEntry: 2.5]", edit);
+            Assert.Contains("[PriceEntry: 18.75]", edit);
+        }
+        finally
+        {
+            CultureInfo.DefaultThreadCurrentCulture = null;
+        }
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.RegularExpressions;
 using WelbeLix.DeviceHost;
 
@@ -59,7 +60,7 @@ public class ShelfLabelJobsTests
         phone.Run("type BarcodeEntry 6221000000999");
         var unknown = phone.Run("tap Find Now");
         Assert.Contains("Barcode 6221000000999 was not found.", unknown);
-        Assert.Contains("[ItemEntry: A1003]", unknown);
+        Assert.Contains("[ItemEntry: ]", unknown);
     }
 
     [Fact]
@@ -78,6 +79,25 @@ public class ShelfLabelJobsTests
         var saved = Save(phone, "6221000000024", 0);
         Assert.Contains("2 items • 100 copies", saved);
         Assert.Contains("2. A1002  31.00 EGP", saved);
+    }
+
+    [Fact]
+    public async Task SaveReadsACommaDecimalPriceOnACommaLocale()
+    {
+        await using var standIn = await StandIn.StartAsync();
+        CultureInfo.DefaultThreadCurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+        try
+        {
+            using var phone = LabelPhone();
+            phone.Run("type BarcodeEntry 6221000000017");
+            var typed = phone.Run("type PriceEntry 12,50");
+            Assert.Contains("\n12,50 EGP", typed.ReplaceLineEndings("\n"));
+            Assert.Contains("1. A1001  12,50 EGP", phone.Run("tap ADD TO BATCH"));
+        }
+        finally
+        {
+            CultureInfo.DefaultThreadCurrentCulture = null;
+        }
     }
 
     [Fact]
