@@ -1,7 +1,6 @@
 // Stand-in for the device: the UI thread's message loop and the dispatcher MAUI gets over it.
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using Microsoft.Maui.Dispatching;
 
 namespace WelbeLix.DeviceHost;
 

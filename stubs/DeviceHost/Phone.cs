@@ -4,9 +4,7 @@
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Reflection;
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls.Internals;
-using Microsoft.Maui.Dispatching;
 using WelbeLix.Mobile.Pages;
 
 namespace WelbeLix.DeviceHost;

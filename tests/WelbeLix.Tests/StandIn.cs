@@ -1,5 +1,4 @@
 using Microsoft.AspNetCore.Builder;
-using Microsoft.Extensions.DependencyInjection;
 using WelbeLix.ApiStandIn;
 using WelbeLix.DeviceHost;
 using WelbeLix.Mobile.Pages;

@@ -1,4 +1,3 @@
-using WelbeLix.Mobile.Services;
 namespace WelbeLix.Mobile.Pages;
 [QueryProperty(nameof(ModuleTitle), "title")] [QueryProperty(nameof(Legacy), "legacy")] [QueryProperty(nameof(Target), "target")]
 public partial class MigrationModulePage : ContentPage

@@ -1,6 +1,3 @@
-using WelbeLix.Shared;
-using Microsoft.Maui.Storage;
-
 namespace WelbeLix.Mobile.Pages;
 
 public partial class ModulesPage : ContentPage

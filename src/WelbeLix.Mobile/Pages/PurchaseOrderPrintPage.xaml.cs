@@ -1,9 +1,6 @@
 using System.Net;
 using System.Text;
 using WelbeLix.Mobile.Services;
-using Microsoft.Maui.ApplicationModel.DataTransfer;
-using Microsoft.Maui.Storage;
-using WelbeLix.Shared.Contracts;
 
 namespace WelbeLix.Mobile.Pages;
 

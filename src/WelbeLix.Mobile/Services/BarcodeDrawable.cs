@@ -1,5 +1,3 @@
-using Microsoft.Maui.Graphics;
-
 namespace WelbeLix.Mobile.Services;
 
 /// <summary>

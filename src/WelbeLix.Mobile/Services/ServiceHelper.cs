@@ -1,5 +1,3 @@
-using Microsoft.Extensions.DependencyInjection;
-
 namespace WelbeLix.Mobile.Services;
 
 /// <summary>
